@@ -182,10 +182,10 @@ namespace Meterheim
                 : p.IsRunning() ? "Running"
                 : "Foot (non-run)";
 
-            Ship aboard = ResolveShip(p);
-            if (aboard != ship)
+            Ship resolvedShip = ResolveShip(p);
+            if (resolvedShip != ship)
             {
-                ship = aboard;
+                ship = resolvedShip;
                 hasShipBaseline = false;
                 hasShipTravelAnchor = false;
                 Squirrel.Note("Ship reference changed: " + (ship ? ship.name : "none"));
@@ -373,7 +373,7 @@ namespace Meterheim
         /// <summary>
         /// Only X and Z are used; climbing, falling and jumping add nothing.
         /// </summary>
-        private static double Horizontal(Vector3 a, Vector3 b)
+        internal static double Horizontal(Vector3 a, Vector3 b)
         {
             double x = b.x - a.x;
             double z = b.z - a.z;
