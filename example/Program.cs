@@ -21,8 +21,8 @@ namespace Meterheim.Example
         private const string Usage = "usage: press KEY[+MODIFIER] | walk DX DZ SECONDS | wait SECONDS | hud";
 
         private readonly TextWriter output;
-        internal readonly Player player;
-        internal readonly Hud hud;
+        internal readonly Player LocalPlayer;
+        internal readonly Hud GameHud;
         private readonly Camera camera;
 
         /// <summary>
@@ -40,13 +40,13 @@ namespace Meterheim.Example
             Ship.m_localShip = null;
             EventSystem.current = new EventSystem();
             Game.instance = new Game { m_playerProfile = new PlayerProfile { m_playerID = 1 } };
-            player = new GameObject("Player").AddComponent<Player>();
-            player.m_playerID = 1;
-            Player.m_localPlayer = player;
-            hud = new GameObject("Hud").AddComponent<Hud>();
-            hud.m_rootObject = new GameObject("HudRoot", typeof(RectTransform));
-            hud.m_rootObject.GetComponent<RectTransform>().sizeDelta = new Vector2(1920.0f, 1080.0f);
-            Hud.instance = hud;
+            LocalPlayer = new GameObject("Player").AddComponent<Player>();
+            LocalPlayer.m_playerID = 1;
+            Player.m_localPlayer = LocalPlayer;
+            GameHud = new GameObject("Hud").AddComponent<Hud>();
+            GameHud.m_rootObject = new GameObject("HudRoot", typeof(RectTransform));
+            GameHud.m_rootObject.GetComponent<RectTransform>().sizeDelta = new Vector2(1920.0f, 1080.0f);
+            Hud.instance = GameHud;
             camera = new GameObject("Main Camera").AddComponent<Camera>();
             camera.transform.position = EyeHeight;
             Camera.main = camera;
@@ -64,11 +64,11 @@ namespace Meterheim.Example
         internal void Execute(string line)
         {
             string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            float[] numbers = words.Skip(1).Select(word => float.TryParse(word, NumberStyles.Float, CultureInfo.InvariantCulture, out float number) ? number : float.NaN).ToArray();
             if (words.Length == 0)
             {
                 return;
             }
+            float[] numbers = words.Skip(1).Select(word => float.TryParse(word, NumberStyles.Float, CultureInfo.InvariantCulture, out float number) ? number : float.NaN).ToArray();
             if (words[0] == "press" && words.Length == 2)
             {
                 Press(words[1]);
@@ -118,20 +118,20 @@ namespace Meterheim.Example
         {
             int frames = Math.Max(1, (int)Math.Round(seconds / FrameSeconds));
             float length = (float)Math.Sqrt(dx * dx + dz * dz);
-            player.m_moveDir = length > 0.0f ? new Vector3(dx / length, 0.0f, dz / length) : Vector3.zero;
+            LocalPlayer.m_moveDir = length > 0.0f ? new Vector3(dx / length, 0.0f, dz / length) : Vector3.zero;
             for (int frame = 0; frame < frames; frame++)
             {
-                player.transform.position += new Vector3(dx / frames, 0.0f, dz / frames);
-                camera.transform.position = player.transform.position + EyeHeight;
+                LocalPlayer.transform.position += new Vector3(dx / frames, 0.0f, dz / frames);
+                camera.transform.position = LocalPlayer.transform.position + EyeHeight;
                 EngineLoop.RunFrame(FrameSeconds);
             }
-            player.m_moveDir = Vector3.zero;
+            LocalPlayer.m_moveDir = Vector3.zero;
         }
 
         // The panel's text as the player sees it, or one line when it is hidden or gone.
         internal string HudText()
         {
-            Transform panel = hud.m_rootObject.transform.Find("Meterheim_010_DiagnosticPanel");
+            Transform panel = GameHud.m_rootObject.transform.Find("Meterheim_010_DiagnosticPanel");
             if (!panel || !panel.gameObject.activeSelf)
             {
                 return "(the Meterheim HUD panel is hidden)";

@@ -39,7 +39,7 @@ namespace Meterheim.Tests
 
         private static string CfgPath { get { return Path.Combine("BepInEx", "config", "ZallaTra.Meterheim.cfg"); } }
 
-        private RectTransform Panel { get { return (RectTransform)host.hud.m_rootObject.transform.Find("Meterheim_010_DiagnosticPanel"); } }
+        private RectTransform Panel { get { return (RectTransform)host.GameHud.m_rootObject.transform.Find("Meterheim_010_DiagnosticPanel"); } }
 
         // Runs the example's commands, then 0.2 s standing still so that the text has refreshed.
         private string Hud(params string[] commands)
@@ -128,19 +128,19 @@ namespace Meterheim.Tests
         public void OnFootOnlyHorizontalMovesWithInputCount()
         {
             host.Execute("press F1");
-            host.player.m_moveDir = new Vector3(0.0f, 0.0f, 1.0f);
+            host.LocalPlayer.m_moveDir = new Vector3(0.0f, 0.0f, 1.0f);
             Frames(60, new Vector3(0.0f, 0.05f, 0.0f));
-            host.player.m_moveDir = Vector3.zero;
+            host.LocalPlayer.m_moveDir = Vector3.zero;
             Frames(60, new Vector3(0.02f, 0.0f, 0.0f));
-            host.player.m_attached = true;
+            host.LocalPlayer.m_attached = true;
             Frames(60, new Vector3(0.02f, 0.0f, 0.0f));
-            host.player.m_attached = false;
+            host.LocalPlayer.m_attached = false;
             Assert.Contains("Traveled: 0.000 m", Hud());
 
             // 0.0005 m a frame is under the 0.02 m step; the steps add up to it once, and the
             // last 0.01 m stays short of the next.
             Assert.Contains("Traveled: 0.020 m", Hud("walk 0.03 0 1"));
-            host.player.m_riding = true;
+            host.LocalPlayer.m_riding = true;
             Frames(60, new Vector3(0.02f, 0.0f, 0.0f));
             Assert.Contains("Traveled: 1.220 m", Hud());
         }
@@ -154,17 +154,17 @@ namespace Meterheim.Tests
                 () => Frames(1, new Vector3(1.0f, 0.0f, 0.0f), null, 1.5f),
                 () =>
                 {
-                    host.player.m_teleporting = true;
+                    host.LocalPlayer.m_teleporting = true;
                     Frames(1, new Vector3(1.0f, 0.0f, 0.0f));
-                    host.player.m_teleporting = false;
+                    host.LocalPlayer.m_teleporting = false;
                 },
                 () =>
                 {
                     Player.m_localPlayer = new GameObject("Other").AddComponent<Player>();
                     Player.m_localPlayer.m_playerID = 1;
-                    Player.m_localPlayer.transform.position = host.player.transform.position;
+                    Player.m_localPlayer.transform.position = host.LocalPlayer.transform.position;
                     Frames(1, Vector3.zero);
-                    Player.m_localPlayer = host.player;
+                    Player.m_localPlayer = host.LocalPlayer;
                 },
             };
             for (int i = 0; i < interruptions.Length; i++)
@@ -182,16 +182,16 @@ namespace Meterheim.Tests
         public void ShipTravelAtTheHelmAndRockingAboard()
         {
             Ship ship = new GameObject("karve").AddComponent<Ship>();
-            host.player.m_controlledShip = ship;
-            host.player.m_attached = true;
+            host.LocalPlayer.m_controlledShip = ship;
+            host.LocalPlayer.m_attached = true;
             host.Execute("press F1");
             Frames(60, new Vector3(0.0f, 0.0f, 0.1f), ship);
             Frames(1, new Vector3(0.0f, 0.0f, 60.0f), ship);
             Assert.Contains("Ship: Helm (6.000 m)", Hud());
 
-            host.player.m_controlledShip = null;
-            host.player.m_attached = false;
-            host.player.m_standingOnShip = ship;
+            host.LocalPlayer.m_controlledShip = null;
+            host.LocalPlayer.m_attached = false;
+            host.LocalPlayer.m_standingOnShip = ship;
             host.Execute("press F1+LeftShift");
             host.Execute("press F1");
             // The first frame aboard only sets the baseline.
@@ -217,7 +217,7 @@ namespace Meterheim.Tests
             Assert.Contains("Object: stone_wall", wall);
 
             GameObject body = new GameObject("body");
-            body.transform.SetParent(host.player.transform, false);
+            body.transform.SetParent(host.LocalPlayer.transform, false);
             BoxCollider own = body.AddComponent<BoxCollider>();
             own.center = new Vector3(0.0f, 1.6f, 0.5f);
             own.size = new Vector3(0.4f, 0.4f, 0.4f);
@@ -237,15 +237,15 @@ namespace Meterheim.Tests
         [Fact]
         public void PanelHidesWithTheGameHudOrWithoutPlayerAndRefreshesEvery015Seconds()
         {
-            host.hud.m_visible = false;
+            host.GameHud.m_visible = false;
             Assert.Equal(Hidden, Hud());
-            host.hud.m_visible = true;
+            host.GameHud.m_visible = true;
             Player.m_localPlayer = null;
             Assert.Equal(Hidden, Hud());
-            Player.m_localPlayer = host.player;
+            Player.m_localPlayer = host.LocalPlayer;
             Assert.Contains("XYZ: 0.0, 0.0, 0.0", Hud("press F1"));
 
-            host.player.m_moveDir = new Vector3(1.0f, 0.0f, 0.0f);
+            host.LocalPlayer.m_moveDir = new Vector3(1.0f, 0.0f, 0.0f);
             List<string> texts = new List<string>();
             for (int frame = 0; frame < 60; frame++)
             {
@@ -285,9 +285,9 @@ namespace Meterheim.Tests
             EventSystem.current.currentSelectedGameObject = new GameObject("Chat", typeof(InputField));
             Assert.Contains("[PAUSED]", Hud("press F1"));
             EventSystem.current.currentSelectedGameObject = null;
-            host.player.m_dead = true;
+            host.LocalPlayer.m_dead = true;
             host.Execute("press F1");
-            host.player.m_dead = false;
+            host.LocalPlayer.m_dead = false;
             Assert.Contains("[PAUSED]", Hud());
             Game.instance.m_waitingForRespawn = true;
             host.Execute("press F1");
