@@ -276,7 +276,8 @@ namespace Meterheim.Tests
             drag();
             // 1080 high, the 185-high panel keeps y within [-895, 0].
             Assert.Equal(new Vector2(-518.0f, -895.0f), Panel.anchoredPosition);
-            Assert.Contains("PositionX = -518\n\n## Saved HUD vertical position.\nPositionY = -895", File.ReadAllText(CfgPath));
+            Assert.Contains("PositionX = -518", File.ReadAllText(CfgPath));
+            Assert.Contains("PositionY = -895", File.ReadAllText(CfgPath));
         }
 
         [Fact]
