@@ -71,6 +71,12 @@ namespace UnityEngine
 
         public Transform transform { get; }
 
+        // The components of type T on every live object, as the engine's loop and physics see them.
+        internal static IEnumerable<T> LiveComponents<T>()
+        {
+            return live.SelectMany(gameObject => gameObject.components).OfType<T>();
+        }
+
         public bool activeSelf { get { return active; } }
 
         public void SetActive(bool value)
@@ -225,7 +231,7 @@ namespace UnityEngine
             float length = (float)Math.Sqrt(direction.sqrMagnitude);
             Vector3 unit = direction * (1.0f / length);
             List<RaycastHit> hits = new List<RaycastHit>();
-            foreach (BoxCollider box in GameObject.live.SelectMany(gameObject => gameObject.components).OfType<BoxCollider>())
+            foreach (BoxCollider box in GameObject.LiveComponents<BoxCollider>())
             {
                 // Slab test: the ray is inside the box between the latest entry and the earliest
                 // exit over the three axes.
@@ -386,7 +392,7 @@ namespace UnityEngine
         public static void RunFrame(float deltaTime)
         {
             Time.unscaledTime += deltaTime;
-            MonoBehaviour[] behaviours = GameObject.live.SelectMany(gameObject => gameObject.components).OfType<MonoBehaviour>().ToArray();
+            MonoBehaviour[] behaviours = GameObject.LiveComponents<MonoBehaviour>().ToArray();
             foreach (string message in new[] { "Update", "LateUpdate" })
             {
                 foreach (MonoBehaviour behaviour in behaviours.Where(behaviour => behaviour))
