@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using System.Reflection;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
