@@ -253,7 +253,7 @@ namespace Meterheim
                     bool movedOnShip = aboard && !p.IsAttached() && input.sqrMagnitude >= 0.0025f;
                     // The ship counts as travelling once it is 0.35 m or more from the anchor set
                     // at the last counted step. Below that, standing aboard is treated as rocking.
-                    bool aboardReference = aboard && hasShipTravelAnchor && Horizontal(shipTravelAnchor, ship.transform.position) >= 0.35;
+                    bool shipTravelling = aboard && hasShipTravelAnchor && Horizontal(shipTravelAnchor, ship.transform.position) >= 0.35;
                     // The first sample after sitting down, standing up, boarding or leaving a ship
                     // only rebaselines. The position jump at that moment never enters the path.
                     bool transition = furnitureIdle != lastFurnitureIdle || aboard != lastAboardShip;
@@ -283,7 +283,7 @@ namespace Meterheim
                     {
                         lastPosition = position;
                     }
-                    else if (aboard && !movedOnShip && !aboardReference)
+                    else if (aboard && !movedOnShip && !shipTravelling)
                     {
                         // Rocking while standing still aboard is logged from the per-frame raw
                         // step, but lastPosition is left where it was. Once the ship has travelled
